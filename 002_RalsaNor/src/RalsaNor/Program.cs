@@ -601,6 +601,14 @@ namespace CATSBTCSharp
         private static void load_table_cb1(DataRowC rowc)
         {
             DataRow row = new DataRow(rowc.ncol);
+            for (int idx = 0; idx < rowc.ncol; idx++)
+            {
+                DataField field = new DataField();
+                field.name = IntPtrToString(rowc.fields[idx].name);
+                field.value = IntPtrToString(rowc.fields[idx].value);
+                field.type = rowc.fields[idx].type;
+                row.fields.Add(field);
+            }
             row.ncol = row.fields.Count;
             dataTable.ncol = row.ncol;
             dataTable.rows.Add(row);
