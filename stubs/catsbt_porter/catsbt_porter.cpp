@@ -1083,7 +1083,6 @@ int init_fund(double beginBalance, const char* acct_type, const char* acct)
     g.fund = {};
     g.fund.beginBalance = g.fund.currentBalance = g.fund.enabledBalance = beginBalance;
     put(g.fund.fundAcct, s(acct));
-    (void)acct_type;
     return 0;
 }
 

@@ -9,8 +9,10 @@ namespace CATSBTCSharp.Tests
     public class RalsaNorTests
     {
         [Theory]
-        [InlineData(BackTestType.MINUTE, "bar A.SH 20240102 93100 1 2 0.5 1.5 10|bar A.SH 20240102 93200 1.5 3 1 2 20|bar A.SH 20240103 93100 5 5 5 5 1")]
-        [InlineData(BackTestType.DAILY, "bar A.SH 20240102 93200 1 3 0.5 2 30|bar A.SH 20240103 93100 5 5 5 5 1")]
+        [InlineData(BackTestType.MINUTE, "begin 20240102|bar A.SH 20240102 93100 1 2 0.5 1.5 10|bar A.SH 20240102 93200 1.5 3 1 2 20|" +
+            "end 20240102|begin 20240103|bar A.SH 20240103 93100 5 5 5 5 1|end 20240103")]
+        [InlineData(BackTestType.DAILY, "begin 20240102|bar A.SH 20240102 93200 1 3 0.5 2 30|end 20240102|" +
+            "begin 20240103|bar A.SH 20240103 93100 5 5 5 5 1|end 20240103")]
         public void set_backtest_type_replays_the_minute_bars_or_daily_bars_folded_from_them(BackTestType type, string expected)
         {
             Recorder s = new Recorder();
@@ -23,9 +25,7 @@ namespace CATSBTCSharp.Tests
             Porter.run("bars.csv", "code,date,time,open,high,low,close,volume\nA.SH,20240102,93200,1.5,3,1,2,20\nA.SH,20240102,93100,1,2,0.5,1.5,10\n" +
                 "B.SZ,20240102,93100,7,7,7,7,1\nA.SH,20240103,93100,5,5,5,5,1\n",
                 "ticks.csv", Porter.ticks + "A.SH,20240102,93000,1,1\n");
-            Assert.Equal(new[] { "init", "on_init", "begin 20240102" }.Concat(expected.Split('|')).Where(c => !c.Contains("20240103"))
-                .Concat(new[] { "end 20240102", "begin 20240103" }).Concat(expected.Split('|').Where(c => c.Contains("20240103")))
-                .Concat(new[] { "end 20240103", "done" }), s.calls);
+            Assert.Equal(new[] { "init", "on_init" }.Concat(expected.Split('|')).Append("done"), s.calls);
         }
 
         [Fact]
