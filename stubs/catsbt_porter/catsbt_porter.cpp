@@ -358,6 +358,12 @@ static bool read_csv(const std::string& name, Csv& csv)
     return !csv.head.empty();
 }
 
+// The order of (date, time) pairs: YYYYMMDDHHMMSS.
+static uint64_t stamp(uint32_t date, uint32_t time)
+{
+    return date * 1000000ull + time;
+}
+
 static uint32_t u32(const std::string& text)
 {
     return uint32_t(strtoul(text.c_str(), nullptr, 10));
@@ -644,7 +650,7 @@ static void replay()
     std::copy_if(all_bars.begin(), all_bars.end(), std::back_inserter(bars),
                  [](const BarStruct& b) { return in_window(b.date, b.time, b.code); });
     std::stable_sort(bars.begin(), bars.end(),
-                     [](const BarStruct& a, const BarStruct& b) { return a.date * 1000000ull + a.time < b.date * 1000000ull + b.time; });
+                     [](const BarStruct& a, const BarStruct& b) { return stamp(a.date, a.time) < stamp(b.date, b.time); });
     if (g.backtest_type == DAILY)
     {
         bars = fold_daily(bars);
@@ -662,7 +668,7 @@ static void replay()
         events.push_back({bars[i].date, bars[i].time, 2, i});
     }
     std::stable_sort(events.begin(), events.end(),
-                     [](const Event& a, const Event& b) { return a.date != b.date ? a.date < b.date : a.time < b.time; });
+                     [](const Event& a, const Event& b) { return stamp(a.date, a.time) < stamp(b.date, b.time); });
 
     for (size_t i = 0; i < events.size();)
     {
@@ -1277,20 +1283,15 @@ static int get_slice(const std::string& symbol, int startDate, int startTime, in
     {
         return -1;
     }
-    uint64_t from = startDate * 1000000ull + uint32_t(startTime), to = endDate * 1000000ull + uint32_t(endTime);
+    uint64_t from = stamp(uint32_t(startDate), uint32_t(startTime)), to = stamp(uint32_t(endDate), uint32_t(endTime));
     auto inside = [&](const char* code, uint32_t date, uint32_t time)
     {
-        uint64_t at = date * 1000000ull + time;
-        return symbol == code && at >= from && at <= to;
+        return symbol == code && stamp(date, time) >= from && stamp(date, time) <= to;
     };
-    auto earlier = [](uint32_t date_a, uint32_t time_a, uint32_t date_b, uint32_t time_b)
-    {
-        return date_a * 1000000ull + time_a < date_b * 1000000ull + time_b;
-    };
-    std::stable_sort(ticks.begin(), ticks.end(), [&](const TickStruct& a, const TickStruct& b)
-                     { return earlier(a.trading_date, a.action_time, b.trading_date, b.action_time); });
-    std::stable_sort(bars.begin(), bars.end(), [&](const BarStruct& a, const BarStruct& b)
-                     { return earlier(a.date, a.time, b.date, b.time); });
+    std::stable_sort(ticks.begin(), ticks.end(), [](const TickStruct& a, const TickStruct& b)
+                     { return stamp(a.trading_date, a.action_time) < stamp(b.trading_date, b.action_time); });
+    std::stable_sort(bars.begin(), bars.end(), [](const BarStruct& a, const BarStruct& b)
+                     { return stamp(a.date, a.time) < stamp(b.date, b.time); });
     for (auto& tick : ticks)
     {
         if (inside(tick.code, tick.trading_date, tick.action_time))
