@@ -172,6 +172,7 @@ struct Timer
     void* uuid;
     int64_t last;
     bool started;
+    bool due;  // immediately_callback: first call at the next replayed event
 };
 
 typedef std::pair<std::string, std::string> Account;
@@ -565,16 +566,18 @@ static void run_timers()
             continue;
         }
         Timer& timer = it->second;
-        if (!timer.started)
+        if (timer.due || (timer.started && now - timer.last >= timer.interval))
         {
+            timer.due = false;
             timer.started = true;
-            timer.last = now;
-        }
-        else if (now - timer.last >= timer.interval)
-        {
             timer.last = now;
             debug("timer " + std::to_string(id));
             timer.cb(timer.uuid);
+        }
+        else if (!timer.started)
+        {
+            timer.started = true;
+            timer.last = now;
         }
     }
 }
@@ -1332,11 +1335,7 @@ int get_instance_dir(char* ptr)
 int add_timer(int interval, int immediately_callback, TimerCB cb, void* uuid)
 {
     int id = ++g.last_timer;
-    g.timers[id] = {interval, cb, uuid, clock_ms(), g.clock_set};
-    if (immediately_callback)
-    {
-        cb(uuid);
-    }
+    g.timers[id] = {interval, cb, uuid, clock_ms(), g.clock_set, immediately_callback != 0};
     return id;
 }
 

@@ -217,11 +217,12 @@ namespace CATSBTCSharp.Tests
                         r.calls.Add("cancel_timer " + r.cancel_timer(id) + " " + r.cancel_timer(id));
                     }
                 }, "param");
+                r.add_timer(5000, true, p => r.calls.Add("timer " + p + " " + r.get_HHMMSSsss()), "now");
             };
             Porter.run("ticks.csv", Porter.ticks + "A.SH,20240102,93000,1,1\nA.SH,20240102,93001,1,1\nA.SH,20240102,93002,1,1\n" +
                 "A.SH,20240102,93003,1,1\nA.SH,20240102,93004,1,1\nA.SH,20240102,93006,1,1\n");
-            Assert.Equal(new[] { "init", "on_init", "begin 20240102", "timer param 93002000", "timer param 93004000",
-                "cancel_timer 0 -1", "end 20240102", "done" }, s.calls);
+            Assert.Equal(new[] { "init", "on_init", "begin 20240102", "timer now 93000000", "timer param 93002000", "timer param 93004000",
+                "cancel_timer 0 -1", "timer now 93006000", "end 20240102", "done" }, s.calls);
         }
 
         [Fact]
