@@ -57,6 +57,16 @@ namespace CATSBTCSharp.Tests
         }
 
         [Fact]
+        public void both_runners_take_a_dll_path_relative_to_the_current_directory()
+        {
+            // run starts each runner in a new folder under the temp folder.
+            string relative = "dll=../" + Path.GetRelativePath(Path.GetTempPath(), example);
+            Assert.Equal("Back Test Strategy: ExampleStrategy\n" + refusal,
+                run(runner, relative, "instid=inst", "logfilename=log/run.log", "cfgfilepath=."));
+            Assert.Equal("Back Test Strategy: ExampleStrategy\n" + refusal, run(runner_d, relative));
+        }
+
+        [Fact]
         public void a_dll_without_a_strategy_subclass_is_reported()
         {
             Assert.Equal("No Strategy Found in selected dll, Exit!\n",

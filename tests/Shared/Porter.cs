@@ -78,7 +78,8 @@ namespace CATSBTCSharp.Tests
 
         public override void on_trade(TradeData data)
         {
-            calls.Add("trade " + data.orderNo + " " + data.acct + " " + data.symbol + " " + data.time);
+            calls.Add("trade " + data.orderNo + " " + data.acct + " " + data.symbol + " " + data.time + " " + data.quantity + " " +
+                data.price);
         }
 
         public override void on_replay_done()

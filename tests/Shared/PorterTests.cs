@@ -70,8 +70,8 @@ namespace CATSBTCSharp.Tests
             Porter.run("ticks.csv", Porter.ticks + "A.SH,20240102,93000,10,1\nA.SH,20240102,93001,10.5,1\nA.SH,20240102,93002,10,1\n");
             Assert.Equal(new[] { "init", "on_init", "begin 20240102", "tick A.SH 20240102 93000 10 clock 20240102 93000000",
                 "entrust 1 True buy", "order 1 acct NEW 0 0", "entrust 2 True sell", "order 2 acct NEW 0 0", "entrust 3 True market",
-                "order 2 acct FILLED 100 10.5", "trade 2 acct A.SH 93001", "tick A.SH 20240102 93001 10.5 clock 20240102 93001000",
-                "order 1 acct FILLED 100 10", "trade 1 acct A.SH 93002", "tick A.SH 20240102 93002 10 clock 20240102 93002000",
+                "order 2 acct FILLED 100 10.5", "trade 2 acct A.SH 93001 100 10.5", "tick A.SH 20240102 93001 10.5 clock 20240102 93001000",
+                "order 1 acct FILLED 100 10", "trade 1 acct A.SH 93002 100 10", "tick A.SH 20240102 93002 10 clock 20240102 93002000",
                 "end 20240102", "done" }, s.calls);
         }
 

@@ -515,16 +515,16 @@ namespace CATSBTCSharp
             public string tradeSide;
             public string orderNo;
             public string tradeNo;
-            private int quantity;
-            private float price;
+            public int quantity;
+            public float price;
             public string time;
             public string tradeType;
-            private double balance;
-            private bool isHistPub;
-            private bool isHistPubFinished;
+            public double balance;
+            public bool isHistPub;
+            public bool isHistPubFinished;
             public string histPubErrCode;
             public string subReqId;
-            private Int64 localTs;
+            public Int64 localTs;
 
             public TradeData(TradeDataC data)
             {

@@ -83,7 +83,7 @@ namespace CATSBTCSharpRunner
             int subport = 22000;
             int.TryParse(argsDict["subport"], out subport);
 
-            Assembly dll = Assembly.LoadFile( dllpath );
+            Assembly dll = Assembly.LoadFile( System.IO.Path.GetFullPath(dllpath) );
             Type[] types = dll.GetTypes();
             bool psFound = false;
             foreach (Type onetype in types)

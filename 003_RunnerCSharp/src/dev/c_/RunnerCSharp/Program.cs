@@ -107,7 +107,7 @@ namespace CATSBTCSharpRunner
             Int32.TryParse(argsDict["reqport"], out reqPort);
             Int32.TryParse(argsDict["subport"], out subPort);
 
-            Assembly assembly = Assembly.LoadFile(dll_file_path);
+            Assembly assembly = Assembly.LoadFile(System.IO.Path.GetFullPath(dll_file_path));
             Type[] types = assembly.GetTypes();
             bool hasStrategyToRun = false;
 
