@@ -5,7 +5,7 @@ using static CATSBTCSharp.CATSStrategy;
 
 namespace CATSBTCSharp.Tests
 {
-    // What only 002's CATSStrategy has: set_backtest_type, set_market and load_table1.
+    // What only RalsaNor's CATSStrategy has: set_backtest_type, set_market and load_table1.
     public class RalsaNorTests
     {
         [Theory]

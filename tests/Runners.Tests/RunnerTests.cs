@@ -10,8 +10,8 @@ namespace CATSBTCSharp.Tests
     {
         private static readonly string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         private static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
-        private static readonly string runner = output("003_RunnerCSharp/src/dev/c_/RunnerCSharp", "RunnerCSharp.dll");
-        private static readonly string runner_d = output("004_backtestd/src/Runner/backtest_d", "backtest_d.dll");
+        private static readonly string runner = output("src/RunnerCSharp", "RunnerCSharp.dll");
+        private static readonly string runner_d = output("src/backtest_d", "backtest_d.dll");
         private static readonly string example = output("example/ExampleStrategy", "ExampleStrategy.dll");
         private const string refusal = "can not run strategy from programs other than CATSBTCSharpRunner.\n";
 
@@ -70,7 +70,7 @@ namespace CATSBTCSharp.Tests
         public void a_dll_without_a_strategy_subclass_is_reported()
         {
             Assert.Equal("No Strategy Found in selected dll, Exit!\n",
-                run(runner_d, "dll=" + output("001_CATSBTCSharp/src/CATSBTCSharp", "CATSBTCSharp.dll")));
+                run(runner_d, "dll=" + output("src/CATSBTCSharp", "CATSBTCSharp.dll")));
         }
     }
 }
