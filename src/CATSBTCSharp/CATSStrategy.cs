@@ -1208,7 +1208,7 @@ namespace CATSBTCSharp
             }
         }//深拷贝
 
-        public static Dictionary<string, T> Clone<stirng, T>(Object dict)
+        public static Dictionary<string, T> Clone<TKey, T>(Object dict)
         {
             using (Stream objectStream = new MemoryStream())
             {

@@ -638,7 +638,7 @@ namespace CATSBTCSharp
             return source == null ? null : new List<T>(source);
         }
 
-        public static Dictionary<string, T> Clone<stirng, T>(object dict)
+        public static Dictionary<string, T> Clone<TKey, T>(object dict)
         {
             Dictionary<string, T> source = dict as Dictionary<string, T>;
             return source == null ? null : new Dictionary<string, T>(source);
