@@ -1131,7 +1131,6 @@ namespace CATSBTCSharp
         {
             //nLen传来的是列数，每一列数据包含三个IntPtr，分别是name,value,type
             DataRow dataRow = new DataRow(0);
-            int nSize = Marshal.SizeOf<DataFieldC>(new DataFieldC());
             for (int i = 0; i < nLen; i++)
             {
                 DataField df = new DataField();
@@ -1292,7 +1291,6 @@ namespace CATSBTCSharp
         {
             //nLen传来的是列数，每一列数据包含三个IntPtr，分别是name,value,type
             DataRow dataRow = new DataRow(0);
-            int nSize = Marshal.SizeOf<DataFieldC>(new DataFieldC());
             for (int i = 0; i < nLen; i++)
             {
                 DataField df = new DataField();
