@@ -156,7 +156,7 @@ namespace CATSBTCSharp
         public static string nextRequestId()
         {
             requestIdCounter++;
-            return "reqId" + requestIdCounter.ToString();
+            return "reqId" + requestIdCounter;
         }
 
         private static void infolog_c_porter(bool to_console, string info)
@@ -188,14 +188,14 @@ namespace CATSBTCSharp
 
         private static int on_session_begin_cb(int date)
         {
-            infolog_c_porter(to_console, "C# Porter:on_session_begin:date=" + date.ToString());
+            infolog_c_porter(to_console, "C# Porter:on_session_begin:date=" + date);
             requestIdToArg.Clear();
             return instance.on_session_begin(date);
         }
 
         private static int on_session_end_cb(int date)
         {
-            infolog_c_porter(to_console, "C# Porter:on_session_end:date=" + date.ToString());
+            infolog_c_porter(to_console, "C# Porter:on_session_end:date=" + date);
             return instance.on_session_end(date);
         }
 
@@ -528,7 +528,7 @@ namespace CATSBTCSharp
             }
             isFetchingPosition = true;
             posDict.Clear();
-            get_positions_c(new getPositionCB(get_position_cb));
+            get_positions_c(gpositioncb);
             positions = Clone<string, Position>(posDict);
             isFetchingPosition = false;
             return 0;
@@ -592,7 +592,7 @@ namespace CATSBTCSharp
             }
             else
             {
-                errorlog(to_console, "C# Porter: load_table_to_json: error, ret=" + ret.ToString());
+                errorlog(to_console, "C# Porter: load_table_to_json: error, ret=" + ret);
             }
             Marshal.FreeHGlobal(buffer);
             return json;
@@ -1061,10 +1061,6 @@ namespace CATSBTCSharp
             public string name;
             public string value;
             public DataFieldType type;
-
-            public DataField()
-            {
-            }
         }
 
         [Serializable]
